@@ -55,7 +55,7 @@ internal sealed class RazorpayWebhookEndpoint
         var webhookEvent = _parser.Parse(call.Body.Span);
         // A verified event of an unrecognised type, or from a host without the payment API, is
         // still acknowledged with 200.
-        if (webhookEvent is { Type: not RazorpayWebhookEventType.None } &&
+        if (webhookEvent is { Type: not RazorpayWebhookEventType.Unknown } &&
             call.Host is IPluginHostPaymentApi read)
         {
             // Only the link id is passed on. The host reads the link's state itself.

@@ -16,9 +16,9 @@ public sealed class RazorpayApiException : Exception
     /// </summary>
     public RazorpayApiException(
         string operation,
-        int httpStatus,
-        string? errorCode,
-        string? reason,
+        int httpStatus = TransportFailure,
+        string? errorCode = null,
+        string? reason = null,
         bool isUnknownId = false,
         Exception? innerException = null)
         : base(BuildMessage(operation, httpStatus, errorCode, reason), innerException)
