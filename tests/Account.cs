@@ -20,22 +20,22 @@ internal sealed class Account
 {
     private const string KeyId = "rzp_test_key";
     private const string KeySecret = "key-secret";
-    public const string WebhookSecret = "whsec";
+    private const string WebhookSecret = "whsec";
+
+    private readonly HttpClient _http;
 
     public Account()
     {
         Razorpay = new RazorpayStandIn(KeyId, KeySecret, WebhookSecret, Clock);
-        Http = new HttpClient(Razorpay);
+        _http = new HttpClient(Razorpay);
     }
 
     public FakeTimeProvider Clock { get; } = new(new DateTimeOffset(2026, 12, 15, 12, 0, 0, TimeSpan.Zero));
 
     public RazorpayStandIn Razorpay { get; }
 
-    public HttpClient Http { get; }
-
     /// <summary>The gateway with the account's keys and webhook secret; later settings replace them.</summary>
-    public RazorpayPaymentGateway Gateway(params (string Key, string Value)[] settings) => Gateway(Http, settings);
+    public RazorpayPaymentGateway Gateway(params (string Key, string Value)[] settings) => Gateway(_http, settings);
 
     public RazorpayPaymentGateway Gateway(HttpClient http, params (string Key, string Value)[] settings) => new(
         new ConfigurationBuilder()
@@ -66,7 +66,7 @@ internal sealed class Account
         using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.razorpay.com" + path);
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(KeyId + ":" + KeySecret)));
-        using var response = await Http.SendAsync(request);
+        using var response = await _http.SendAsync(request);
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!.AsObject();
     }
 
