@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Payment;
@@ -101,7 +102,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public async Task SignedWebhookAsksTheHostToReadTheLinkAndAWrongSignatureIsRefused()
+    public async Task SignedWebhookAsksTheHostToReadTheLinkAWrongSignatureIsRefusedAndAnotherEventOnlyAcknowledged()
     {
         var gateway = _account.Gateway();
         var link = (await gateway.CreatePaymentAsync(Account.Instruction("order-1"), default)).GatewayOrderId;
@@ -110,9 +111,13 @@ public sealed class JobTests
 
         var accepted = await gateway.HandleAsync(Account.Delivery(body, signature, host), default);
         var refused = await _account.Gateway(("webhook_secret", "another")).HandleAsync(Account.Delivery(body, signature, host), default);
+        var other = Encoding.UTF8.GetBytes("{\"event\":\"order.paid\",\"payload\":{\"payment_link\":{\"entity\":{\"id\":\"plink_9\"}}}}");
+        var otherSignature = Convert.ToHexString(HMACSHA256.HashData("another"u8, other));
+        var unknown = await _account.Gateway(("webhook_secret", "another")).HandleAsync(Account.Delivery(other, otherSignature, host), default);
 
         Assert.Equal(200, accepted.Status);
         Assert.Equal(403, refused.Status);
+        Assert.Equal(200, unknown.Status);
         Assert.Equal("webhook_refused", Encoding.UTF8.GetString(refused.Body));
         Assert.Equal([link], host.Reads);
     }
