@@ -110,10 +110,11 @@ public sealed class JobTests
         var host = new RecordingHost();
 
         var accepted = await gateway.HandleAsync(Account.Delivery(body, signature, host), default);
-        var refused = await _account.Gateway(("webhook_secret", "another")).HandleAsync(Account.Delivery(body, signature, host), default);
+        var another = _account.Gateway(("webhook_secret", "another"));
+        var refused = await another.HandleAsync(Account.Delivery(body, signature, host), default);
         var other = Encoding.UTF8.GetBytes("{\"event\":\"order.paid\",\"payload\":{\"payment_link\":{\"entity\":{\"id\":\"plink_9\"}}}}");
         var otherSignature = Convert.ToHexString(HMACSHA256.HashData("another"u8, other));
-        var unknown = await _account.Gateway(("webhook_secret", "another")).HandleAsync(Account.Delivery(other, otherSignature, host), default);
+        var unknown = await another.HandleAsync(Account.Delivery(other, otherSignature, host), default);
 
         Assert.Equal(200, accepted.Status);
         Assert.Equal(403, refused.Status);
