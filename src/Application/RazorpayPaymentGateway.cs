@@ -58,7 +58,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         IConfiguration configuration,
         ILogger<RazorpayPaymentGateway> logger,
         IHttpClientFactory httpClientFactory)
-        : this(configuration, logger, httpClientFactory.CreateClient("razorpay"))
+        : this(configuration, logger, httpClientFactory.CreateClient(PluginId))
     {
     }
 
@@ -108,7 +108,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
     /// plugin is wired up, so a change takes hold at once.
     /// </summary>
     public async Task<PluginReply> HandleAsync(PluginCall call, CancellationToken ct) =>
-        await _webhook.HandleAsync(call, GetConfig("webhook_secret"), ct).ConfigureAwait(false);
+        await _webhook.HandleAsync(call, GetConfig(RazorpayConfigKeys.WebhookSecret), ct).ConfigureAwait(false);
 
     public async Task<GatewayPaymentStatus> GetStatusAsync(string gatewayOrderId, CancellationToken ct)
     {
@@ -197,7 +197,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         // state as a result instead.
         if (result.State == PaymentRefundState.Failed)
         {
-            throw new RazorpayApiException("refund payment", 0, refund.Status);
+            throw new RazorpayApiException("refund payment", RazorpayApiException.TransportFailure, refund.Status);
         }
         return result;
     }
@@ -222,14 +222,14 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         // rather than being given a guessed state.
         if (string.IsNullOrEmpty(refund.Id))
         {
-            throw new RazorpayApiException("read refund", 0, refund.Status);
+            throw new RazorpayApiException("read refund", RazorpayApiException.TransportFailure, refund.Status);
         }
         return RazorpayWire.Parse(refund.Status, RazorpayRefundStatus.Unknown) switch
         {
             RazorpayRefundStatus.Processed => PaymentRefundResult.Completed(refund.Id),
             RazorpayRefundStatus.Pending => PaymentRefundResult.Pending(refund.Id),
             RazorpayRefundStatus.Failed => PaymentRefundResult.Failed(refund.Id),
-            _ => throw new RazorpayApiException("read refund", 0, refund.Status),
+            _ => throw new RazorpayApiException("read refund", RazorpayApiException.TransportFailure, refund.Status),
         };
     }
 
@@ -273,7 +273,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
             _logger.LogWarning(
                 "Razorpay refund of payment link {PaymentLinkId} ended with status {Status}",
                 gatewayOrderId, refund.Status);
-            throw new RazorpayApiException("refund payment", 0, refund.Status);
+            throw new RazorpayApiException("refund payment", RazorpayApiException.TransportFailure, refund.Status);
         }
         return refund;
     }
@@ -303,7 +303,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
     {
         // Settings are read on every call and outside the lock. A missing key throws before the
         // shared client is touched.
-        var options = new RazorpayClientOptions(Require("key_id"), Require("key_secret"));
+        var options = new RazorpayClientOptions(Require(RazorpayConfigKeys.KeyId), Require(RazorpayConfigKeys.KeySecret));
         lock (_clientGate)
         {
             // A client is rebuilt only when the keys change. Calls with the same keys share one
@@ -341,7 +341,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         IReadOnlyList<RazorpayCurrency> extras;
         try
         {
-            extras = RazorpayCurrencies.ParseList(GetConfig("extra_currencies"));
+            extras = RazorpayCurrencies.ParseList(GetConfig(RazorpayConfigKeys.ExtraCurrencies));
         }
         catch (FormatException ex)
         {
@@ -358,7 +358,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
 
     private RazorpayCurrency ConfiguredCurrency()
     {
-        var alpha = GetConfig("currency");
+        var alpha = GetConfig(RazorpayConfigKeys.Currency);
         // A blank setting means INR. Surrounding whitespace is trimmed before the lookup.
         var name = string.IsNullOrWhiteSpace(alpha) ? DefaultCurrency : alpha.Trim();
         return RazorpayCurrencies.FromAlpha(name)

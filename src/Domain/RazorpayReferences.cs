@@ -21,7 +21,7 @@ internal static class RazorpayReferences
         const int maxReferenceLength = 40;
         return orderNumber.Length <= maxReferenceLength
             ? orderNumber
-            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(orderNumber))).Substring(0, 40).ToLowerInvariant();
+            : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(orderNumber))).Substring(0, maxReferenceLength).ToLowerInvariant();
     }
 
     /// <summary>

@@ -92,7 +92,7 @@ internal static class RazorpayRequests
         {
             ["amount"] = amountMinor,
             ["speed"] = NormalSpeed,
-            ["notes"] = new JsonObject { ["hostpanelRefundId"] = hostRefundId },
+            ["notes"] = new JsonObject { [RazorpayReferences.RefundNoteKey] = hostRefundId },
         }.ToJsonString();
 
     /// <summary>

@@ -19,7 +19,7 @@ internal sealed record RazorpayRefundWire(
         // The tag stays null unless notes is a JSON object whose hostpanelRefundId is a string. An
         // absent, null or numeric marker gives no tag instead of throwing.
         if (Notes is { ValueKind: JsonValueKind.Object } notes &&
-            notes.TryGetProperty("hostpanelRefundId", out var idElement) &&
+            notes.TryGetProperty(RazorpayReferences.RefundNoteKey, out var idElement) &&
             idElement.ValueKind == JsonValueKind.String)
         {
             tag = idElement.GetString();
