@@ -100,7 +100,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         // so a customer is only ever sent to Razorpay's page.
         if (string.IsNullOrEmpty(link.Id) || !RazorpayHosts.IsRazorpayHttpsUrl(link.ShortUrl))
             throw new RazorpayApiException("create payment link");
-        return new PaymentSession(link.Id!, link.ShortUrl!);
+        return new PaymentSession(link.Id, link.ShortUrl);
     }
 
     /// <summary>

@@ -26,12 +26,11 @@ internal static class RazorpayPhone
         // then fail the digit check.
         var candidate = string.Concat(raw.Split(Separators));
 
-        // This length counts the leading '+', so the bounds allow 7 to 13 digits.
-        var digits = candidate.Length;
         // A number without a leading '+' is rejected, not prefixed: "+91 98765-43210" becomes
-        // "+919876543210" (13 characters, kept), "9876543210" gives null.
-        var shaped = digits >= MinLength
-                     && digits <= MaxLength
+        // "+919876543210" (13 characters, kept), "9876543210" gives null. The length counts the
+        // leading '+', so the bounds allow 7 to 13 digits.
+        var shaped = candidate.Length >= MinLength
+                     && candidate.Length <= MaxLength
                      && candidate[0] == '+'
                      && candidate.Skip(1).All(char.IsAsciiDigit);
 
