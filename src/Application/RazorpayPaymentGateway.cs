@@ -36,7 +36,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
     private readonly TimeProvider _time;
     private readonly RazorpayWebhookEndpoint _webhook;
 
-    /// <summary>The retry and pacing policy, built once and shared by every request.</summary>
+    /// <summary>The host's HTTP wrapper (send timeout, bounded read), built once and shared by every request.</summary>
     private readonly PluginHttp _pluginHttp = new(TimeProvider.System);
 
     /// <summary>
@@ -93,7 +93,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
             returnUrl.Scheme != Uri.UriSchemeHttps)
             throw new ArgumentException("The return URL must be an absolute https address.", nameof(instruction));
 
-        var link = await CreateClient().CreatePaymentLinkAsync(
+        var link = await CurrentClient().CreatePaymentLinkAsync(
             instruction, CurrencyOf(instruction), RazorpayReferences.ForOrder(instruction.OrderNumber),
             _time.GetUtcNow() + LinkLifetime, ct).ConfigureAwait(false);
         // The link is refused when it has no id or its short URL is not a Razorpay https address,
@@ -115,7 +115,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         ArgumentException.ThrowIfNullOrWhiteSpace(gatewayOrderId);
         try
         {
-            var link = await CreateClient().GetPaymentLinkAsync(gatewayOrderId, ct).ConfigureAwait(false);
+            var link = await CurrentClient().GetPaymentLinkAsync(gatewayOrderId, ct).ConfigureAwait(false);
             return RazorpayPaymentLinkStatusMapper.Map(link, _logger);
         }
         catch (RazorpayApiException ex) when (ex.IsUnknownId)
@@ -129,7 +129,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
     public async Task<PaymentCancelResult> CancelPaymentAsync(string gatewayOrderId, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(gatewayOrderId);
-        var client = CreateClient();
+        var client = CurrentClient();
 
         // A link that is no longer open is answered from the server, not treated as a failure, so
         // the caller learns it is too late instead of assuming the request did not reach Razorpay.
@@ -212,7 +212,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         ArgumentException.ThrowIfNullOrWhiteSpace(gatewayReference);
 
         // This reads the refund by Razorpay's refund id, not by the host refund id.
-        var refund = await CreateClient().GetRefundAsync(gatewayReference, ct).ConfigureAwait(false);
+        var refund = await CurrentClient().GetRefundAsync(gatewayReference, ct).ConfigureAwait(false);
         return ToRefundResult(refund);
     }
 
@@ -243,7 +243,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
         if (amountMinor <= 0)
             throw new ArgumentOutOfRangeException(nameof(amountMinor), amountMinor, "A refund amount must be positive.");
 
-        var client = CreateClient();
+        var client = CurrentClient();
         // A repeated call may find the payment already marked refunded by the first attempt.
         // isRetryable therefore also admits refunded payments, so the earlier refund can still be
         // found.
@@ -299,7 +299,7 @@ public sealed class RazorpayPaymentGateway : PaymentGatewayBase,
     }
 
     /// <summary>Returns the client the current settings describe, rebuilding it when they change.</summary>
-    private IRazorpayApi CreateClient()
+    private IRazorpayApi CurrentClient()
     {
         // Settings are read on every call and outside the lock. A missing key throws before the
         // shared client is touched.

@@ -56,10 +56,10 @@ internal sealed class RazorpayWebhookEndpoint
         // A verified event of an unrecognised type, or from a host without the payment API, is
         // still acknowledged with 200.
         if (webhookEvent is { Type: not RazorpayWebhookEventType.Unknown } &&
-            call.Host is IPluginHostPaymentApi read)
+            call.Host is IPluginHostPaymentApi paymentApi)
         {
             // Only the link id is passed on. The host reads the link's state itself.
-            await read.RequestOrderReadAsync(webhookEvent.PaymentLinkId, ct).ConfigureAwait(false);
+            await paymentApi.RequestOrderReadAsync(webhookEvent.PaymentLinkId, ct).ConfigureAwait(false);
         }
         return PluginReply.Raw(OkStatus, Acknowledgement, PlainText);
     }

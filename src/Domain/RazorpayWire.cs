@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.Razorpay.Domain;
 internal static class RazorpayWire
 {
     /// <summary>
-    /// Parses a wire value into an enum. Razorpay sends lowercasedotted statuses ("payment.captured") or
+    /// Parses a wire value into an enum. Razorpay sends lowercase dotted statuses ("payment.captured") or
     /// lowercase ("captured"); our enum names are PascalCase ("PaymentCaptured", "Captured"). Matching
     /// runs on a letter-only key, so the dots (or underscores) fall away and the case difference with it —
     /// "payment.captured" → "paymentcaptured" → PaymentCaptured, "captured" → Captured.
