@@ -17,7 +17,7 @@ var razorpay = new RazorpayStandIn(
 using var services = new ServiceCollection()
     .AddLogging(logging => logging.SetMinimumLevel(LogLevel.Warning)
         .AddConsole(console => console.LogToStandardErrorThreshold = LogLevel.Trace))
-    .AddHttpClient("razorpay").ConfigurePrimaryHttpMessageHandler(() => razorpay).Services
+    .AddHttpClient(RazorpayPaymentGateway.PluginId).ConfigurePrimaryHttpMessageHandler(() => razorpay).Services
     .BuildServiceProvider();
 var gateway = new RazorpayPaymentGateway(
     configuration,
